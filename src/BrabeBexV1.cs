@@ -74,8 +74,7 @@ namespace IxveRel
                 {
                     // Pending literals must be written before the repeat token to keep the bytes
                     // in order.
-                    int wr = CompressWriteRaw(roff - nraw, (byte)nraw, input, ref output, ooff);
-                    ooff += wr;
+                    ooff += CompressWriteRaw(roff - nraw, (byte)nraw, input, output, ooff);
                     // Each score is input bytes covered per output byte. For AA AA AA AA: nrep4=0,
                     // nrep2=2, nrep1=4, so the scores are 0, 1.33 and 2, and the emitted token is
                     // 0x44 AA. On a tie, IndexOf picks the wider unit.
@@ -114,16 +113,14 @@ namespace IxveRel
                     // current byte is already counted, hence the +1 in the start offset.
                     if (nraw >= 0x3F)
                     {
-                        int wr = CompressWriteRaw(roff - nraw + 1, (byte)nraw, input, ref output, ooff);
-                        ooff += wr;
+                        ooff += CompressWriteRaw(roff - nraw + 1, (byte)nraw, input, output, ooff);
                         nraw = 0;
                     }
                 }
                 roff++;
             }
             // Flushes any literals left when the input ends. This writes nothing when nraw is 0.
-            int wx = CompressWriteRaw(roff - nraw, (byte)nraw, input, ref output, ooff);
-            ooff += wx;
+            ooff += CompressWriteRaw(roff - nraw, (byte)nraw, input, output, ooff);
 
             // The payload length excludes its own 4-byte field.
             Array.Copy(Utils.LEtoBE(BitConverter.GetBytes(((UInt32)ooff) - 4)), 0, output, 0, 4);
@@ -139,7 +136,7 @@ namespace IxveRel
             return total_output;
         }
 
-        private static int CompressWriteRaw(int roff, byte nraw, byte[] data, ref byte[] output, int ooff)/*Raw write data*/
+        private static int CompressWriteRaw(int roff, byte nraw, byte[] data, byte[] output, int ooff)/*Raw write data*/
         {
             if (nraw == 0) return 0;
             // The header value equals the count, and its top bits are 00 because nraw is at most
