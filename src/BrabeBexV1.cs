@@ -151,9 +151,9 @@ namespace IxveRel
             if(input.Length<16) throw new ArgumentException("Wrong length argument");
             if (input[0] != 0x04 || input[1] != 0x01) throw new FormatException("Wrong container type");
             // Bytes 2 and 3 extend the 32-bit length at bytes 4 to 7 into a 48-bit value.
-            ushort buffer = Utils.LEtoBE(BitConverter.ToUInt16(input, 2));
+            ushort len_high = Utils.LEtoBE(BitConverter.ToUInt16(input, 2));
             UInt64 cont_len = Utils.LEtoBE(BitConverter.ToUInt32(input, 4));
-            cont_len += buffer * 0x100000000UL;
+            cont_len += len_high * 0x100000000UL;
             if ((long)cont_len != input.Length - 8) throw new FormatException("Wrong input container length");
             psi = new byte[8];
             Array.Copy(input, 8, psi, 0, 8);
@@ -168,35 +168,33 @@ namespace IxveRel
             if (len != length) throw new FormatException("Wrong length of compressed data");
             offset += 4;
             // This is only an initial guess. The buffer grows in the loop when output exceeds it.
-            int num = length * 4;
-            byte[] buffer = new byte[num];
+            byte[] buffer = new byte[length * 4];
             int doff = 0;
-            int ssize = offset + length;
+            int input_end = offset + length;
             byte[] realloc;
             int npos;
-            while (offset < ssize)
+            while (offset < input_end)
             {
-                byte NV = input[offset];
+                byte token = input[offset];
                 byte value;
-                switch ((NV >> 6) & 3)
+                switch ((token >> 6) & 3)
                 {
                     case 0:     //RAW
                         // For raw tokens, value holds the byte count and npos is 1, so the block
                         // is copied once. Repeat tokens copy one value-sized unit npos times.
-                        npos = NV & 0x3F;
-                        value = (byte)npos;
+                        value = (byte)(token & 0x3F);
                         npos = 1;
                         break;
                     case 1:     //1 byte long repeat
-                        npos = NV & 0x3F;
+                        npos = token & 0x3F;
                         value = 1;
                         break;
                     case 2:     //2 byte long repeat
-                        npos = NV & 0x3F;
+                        npos = token & 0x3F;
                         value = 2;
                         break;
                     case 3:     //4 byte long repeat
-                        npos = NV & 0x3F;
+                        npos = token & 0x3F;
                         value = 4;
                         break;
                     default:
@@ -205,12 +203,12 @@ namespace IxveRel
                 offset++;
                 for (int j = 0; j < npos; j++)
                 {
-                    int dvp = doff + value - buffer.Length;
-                    if (dvp > 0) 
+                    int missing = doff + value - buffer.Length;
+                    if (missing > 0) 
                     {
                         // Grows the buffer with ten times the remaining need as headroom, which
                         // reduces repeated reallocations.
-                        realloc = new byte[buffer.Length + (dvp + (npos - j) * value) * 10];
+                        realloc = new byte[buffer.Length + (missing + (npos - j) * value) * 10];
                         Array.Copy(buffer, 0, realloc, 0, buffer.Length);
                         buffer = realloc;
                     }
