@@ -10,9 +10,9 @@ if (args.Length < 1)
     return 1;
 }
 byte[] data = File.ReadAllBytes(args[0]);
-byte[] input = data, container = null;
+byte[] container = null;
 int size = 0;
-new SegmentCompressor().compressSegment(ref input, ref container, ref size);
+new SegmentCompressor().compressSegment(ref data, ref container, ref size);
 Console.WriteLine($"container: {size} bytes, header {Convert.ToHexString(container, 0, 16)}");
 byte[] unpacked = BrabeBex.Decompress(container, out byte[] psi);
 Console.WriteLine($"start data: {Convert.ToHexString(psi)}");
